@@ -25,8 +25,8 @@ namespace VellaVel
             RootT Root = default(RootT);
 
             // Настройки
-            string SourcePath = Environment.CurrentDirectory + @"\Source\";
-            string ResultsPath = Environment.CurrentDirectory + @"\Results\";
+            string SourcePath = Path.Combine(Environment.CurrentDirectory, "Source") + Path.DirectorySeparatorChar;
+            string ResultsPath = Path.Combine(Environment.CurrentDirectory, "Results") + Path.DirectorySeparatorChar;
             // One timestamp is taken per run, so every CSV produced in the same run carries the
             // same suffix.
             DateTimeOffset CurrenDateTime = DateTimeOffset.Now;
