@@ -45,9 +45,7 @@ namespace VellaVel
                         CurrenDateTime.ToString("yyyyMMdd_HHmmss")
                     );
 
-                    // ASCII encoding replaces any non-ASCII characters, such as Cyrillic comments,
-                    // with '?'.
-                    Root.CsvFile = new StreamWriter(CsvFileName, false, Encoding.ASCII);
+                    Root.CsvFile = new StreamWriter(CsvFileName, false, Encoding.UTF8);
                     try
                     {
                         ParseAdrFile(File, ref Root);
@@ -120,8 +118,8 @@ namespace VellaVel
             }
 
             // The search continues from the last line read in the DB section, so a SYMBOL section
-            // is only found after it.
-            LineNumber = FindSection(Root.AdrFileLines, "SYMBOL", LineNumber);
+            // is only found after it; with no DB section it starts at line 0.
+            LineNumber = FindSection(Root.AdrFileLines, "SYMBOL", Math.Max(LineNumber, 0));
             if(LineNumber >= 0)
             {
                 TagNumberRead = GetDataNumberFromSectionName(Root.AdrFileLines[LineNumber]);

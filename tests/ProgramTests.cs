@@ -48,7 +48,10 @@ namespace VellaVel.Tests
         {
             string Folder = NewFolder();
             Directory.CreateDirectory(Path.Combine(Folder, "Source"));
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "Source", "Line.adr"), Path.Combine(Folder, "Source", "Line.adr"));
+            foreach(string Name in new[] { "Line.adr", "Symbols.adr" })
+            {
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "Source", Name), Path.Combine(Folder, "Source", Name));
+            }
 
             string Output = Run(Folder);
 
@@ -75,9 +78,15 @@ namespace VellaVel.Tests
                 "\"Flows\",,\"Flow meters\",,\"DBS\\LINE01\\Flows[1]\",\"REAL\",\"DB35.DBD18\"",
                 "\"Flows\",,\"Flow meters\",,\"DBS\\LINE01\\Flows[2]\",\"REAL\",\"DB35.DBD22\"",
                 "\"Flows\",,\"Flow meters\",,\"DBS\\LINE01\\Flows[3]\",\"REAL\",\"DB35.DBD26\"",
-                "\"Level\",,\"Tank level\",,\"DBS\\LINE02\\Level\",\"REAL\",\"DB36.DBD0\"",
+                "\"Level\",,\"Уровень в баке\",,\"DBS\\LINE02\\Level\",\"REAL\",\"DB36.DBD0\"",
                 "\"Start\",,\"Start button\",,\"SYMBOL\\\\Start\",\"BOOL\",\"M0.0\"",
             }, Rows);
+            // A file with only a symbol table gives its CSV too.
+            Assert.Equal(new[]
+            {
+                "Name,Unit,Comment1,Comment2,S7Symbol,S7DataType,S7Operand",
+                "\"Stop\",,\"Stop button\",,\"SYMBOL\\\\Stop\",\"BOOL\",\"M0.1\"",
+            }, File.ReadAllLines(Assert.Single(Directory.GetFiles(Path.Combine(Folder, "Results"), "Symbols - *.csv"))));
         }
 
         [Fact]
