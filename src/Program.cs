@@ -163,7 +163,7 @@ namespace VellaVel
             string TagOperand = TagItem[1];
             // Reserved types produce no row at all.
             if(IsReservedType(TagType) ||                            // Small optimization
-              (TagType == "DB" && !Regex.IsMatch(".DB", TagOperand)))  // LINE06 EPT.DB35
+              (TagType == "DB" && !Regex.IsMatch(TagOperand, ".DB")))  // LINE06 EPT.DB35
             {
                 return;
             }

@@ -56,7 +56,7 @@ namespace VellaVel.Tests
             string Output = Run(Folder);
 
             Assert.Contains("DB: \"LINE01\" with 5 tags", Output);
-            Assert.Contains("Symbol table with [2] tags", Output);
+            Assert.Contains("Symbol table with [3] tags", Output);
             Assert.EndsWith("Done" + Environment.NewLine, Output);
             string[] Rows = File.ReadAllLines(Assert.Single(Directory.GetFiles(Path.Combine(Folder, "Results"), "Line - *.csv")));
             Assert.Equal(new[]
@@ -80,6 +80,8 @@ namespace VellaVel.Tests
                 "\"Flows\",,\"Flow meters\",,\"DBS\\LINE01\\Flows[3]\",\"REAL\",\"DB35.DBD26\"",
                 "\"Level\",,\"Уровень в баке\",,\"DBS\\LINE02\\Level\",\"REAL\",\"DB36.DBD0\"",
                 "\"Start\",,\"Start button\",,\"SYMBOL\\\\Start\",\"BOOL\",\"M0.0\"",
+                // A DB symbol is left out, but a DB-typed tag whose operand holds ".DB" is kept.
+                "\"LINE06\",,\"Line six data\",,\"SYMBOL\\\\LINE06\",\"DB\",\"EPT.DB35\"",
             }, Rows);
             // A file with only a symbol table gives its CSV too.
             Assert.Equal(new[]
