@@ -45,9 +45,9 @@ namespace VellaVel
                         CurrenDateTime.ToString("yyyyMMdd_HHmmss")
                     );
 
-                    Root.CsvFile = new StreamWriter(CsvFileName, false, Encoding.UTF8);
                     try
                     {
+                        Root.CsvFile = new StreamWriter(CsvFileName, false, Encoding.UTF8);
                         ParseAdrFile(File, ref Root);
                     }
                     catch(IOException Exception)

@@ -101,5 +101,18 @@ namespace VellaVel.Tests
             Assert.EndsWith("Done" + Environment.NewLine, Output);
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(Folder, "Results")));
         }
+
+        [Fact]
+        public void WithNoResultsFolderPrintsTheErrorAndStopsBeforeDone()
+        {
+            string Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(Path.Combine(Folder, "Source"));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Source", "Symbols.adr"), Path.Combine(Folder, "Source", "Symbols.adr"));
+
+            string Output = Run(Folder);
+
+            Assert.Contains("Symbols - ", Output);
+            Assert.DoesNotContain("Done", Output);
+        }
     }
 }
