@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Globalization;
-using System.Runtime.InteropServices;
 
 namespace VellaVel
 {
@@ -13,7 +12,6 @@ namespace VellaVel
         /// The struct is passed by ref so that the writer and lines assigned in ParseAdrFile are
         /// shared with the caller.
         /// </summary>
-        [StructLayout(LayoutKind.Auto)]
         private struct RootT
         {
             public StreamWriter CsvFile;
