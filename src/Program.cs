@@ -27,7 +27,7 @@ namespace VellaVel
             string ResultsPath = Path.Combine(Environment.CurrentDirectory, "Results") + Path.DirectorySeparatorChar;
             // One timestamp is taken per run, so every CSV produced in the same run carries the
             // same suffix.
-            DateTimeOffset CurrenDateTime = DateTimeOffset.Now;
+            DateTimeOffset CurrentDateTime = DateTimeOffset.Now;
 
             // Поиск файлов
             Console.WriteLine("Find Files:");
@@ -40,7 +40,7 @@ namespace VellaVel
                     string CsvFileName = string.Format("{0}{1} - {2}.csv",
                         ResultsPath,
                         Path.GetFileNameWithoutExtension(File),
-                        CurrenDateTime.ToString("yyyyMMdd_HHmmss")
+                        CurrentDateTime.ToString("yyyyMMdd_HHmmss")
                     );
 
                     try
