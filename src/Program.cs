@@ -166,13 +166,13 @@ namespace VellaVel
                 return;
             }
 
-            string TagUnit = TagItem[0].Trim(' ');
+            string TagName = TagItem[0].Trim(' ');
             string TagComment = TagItem[3].Trim(' ');
-            // This builds Unit, an empty Comment2, the comment and the opening of the S7Symbol
-            // column as "Prefix\DBName\Unit". The closing quote and the remaining columns are
-            // added by the array or single-item branch.
+            // This builds Name, an empty Unit, Comment1, an empty Comment2 and the opening of the
+            // S7Symbol column as "Prefix\DBName\Name". The closing quote and the remaining columns
+            // are added by the array or single-item branch.
             string UniData = string.Format("\"{0}\"{4}{4}\"{1}\"{4}{4}\"{2}\\{3}\\{0}",
-                TagUnit,
+                TagName,
                 TagComment,
                 Prefix,
                 DBName,
