@@ -191,16 +191,16 @@ namespace VellaVel
                 string ArrayOperand = TagOperand.Substring(0, TagOperand.LastIndexOf(".DB") + 4);
                 string MultiData = "";
                 // BOOL parameters
-                int ArrayStartBit;
+                int ArrayStartByte;
                 if(ArrayType == "BOOL")
                 {
                     // For BOOL arrays the operand ends in ".bit", so the last two characters are
                     // dropped to leave only the start byte. For example, "DB35.DBX10.0" gives 10.
-                    ArrayStartBit = Convert.ToInt32(TagOperand.Substring(TagOperand.IndexOf(".DB") + 4, TagOperand.Length - TagOperand.IndexOf(".DB") - 6));
+                    ArrayStartByte = Convert.ToInt32(TagOperand.Substring(TagOperand.IndexOf(".DB") + 4, TagOperand.Length - TagOperand.IndexOf(".DB") - 6));
                 }
                 else
                 {
-                    ArrayStartBit = Convert.ToInt32(TagOperand.Substring(TagOperand.IndexOf(".DB") + 4, TagOperand.Length - TagOperand.IndexOf(".DB") - 4));
+                    ArrayStartByte = Convert.ToInt32(TagOperand.Substring(TagOperand.IndexOf(".DB") + 4, TagOperand.Length - TagOperand.IndexOf(".DB") - 4));
                 }
 
                 // Generate name and data for all elements
@@ -215,7 +215,7 @@ namespace VellaVel
                         // A BOOL element packs eight per byte. With start byte 10 and element
                         // offset 11, the address is 10 + 11/8 = 11 and bit 11%8 = 3, giving
                         // "11.3".
-                        MultiData += string.Format("{0}.{1}\"", ArrayStartBit + (i - ArrayStart) / 8, (i - ArrayStart) % 8);
+                        MultiData += string.Format("{0}.{1}\"", ArrayStartByte + (i - ArrayStart) / 8, (i - ArrayStart) % 8);
                     }
                     else
                     {
@@ -225,7 +225,7 @@ namespace VellaVel
                         // The element size is 1, 2 or 4 bytes, taken from the last letter of the
                         // operand prefix (B, W or D). With start 20, a W prefix and element offset
                         // 3, the address is 20 + 3*2 = 26.
-                        MultiData += string.Format("{0}\"", ArrayStartBit + ((i - ArrayStart) * TypeMultiplication));
+                        MultiData += string.Format("{0}\"", ArrayStartByte + ((i - ArrayStart) * TypeMultiplication));
                     }
                     Root.CsvFile.WriteLine(UniData + MultiData);
                 }
